@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZalteVio.Desktop {
+
+    public partial class App : Application {
+    }
+}

@@ -50,3 +50,11 @@ public sealed record CompanyPageResponse
     public string SortBy { get; init; } = "created_utc";
     public string SortDirection { get; init; } = "DESC";
 }
+
+public sealed record PaginationDto
+{
+    public int Page { get; init; }
+    public int PageSize { get; init; }
+    public int Total { get; init; }
+    public int Pages { get; init; }
+}

@@ -90,10 +90,10 @@ public partial class MainWindow : Window
     {
         LocationModeBox.ItemsSource = new List<Option<LocationMode>>
         {
-            new("Tüm Türkiye (il + ilçeler)", LocationMode.All),
+            new("Tüm Türkiye (il + ilçeler)", LocationMode.AllProvinces),
             new("Seçili iller (il + ilçeler)", LocationMode.SelectedProvinces),
             new("Seçili ilçeler (il + ilçe)", LocationMode.SelectedDistricts),
-            new("Özel lokasyonlar", LocationMode.CustomInput)
+            new("Özel lokasyonlar", LocationMode.CustomLocations)
         };
         LocationModeBox.SelectedIndex = 0;
         SetProvinceItems();
@@ -461,7 +461,7 @@ public partial class MainWindow : Window
         // Mode-specific emptiness checks; All needs no selection.
         if (mode == LocationMode.SelectedProvinces && selectedProvinces.Count == 0) throw new InvalidOperationException("En az bir il seçin.");
         if (mode == LocationMode.SelectedDistricts && districts.Count == 0) throw new InvalidOperationException("En az bir ilçe seçin.");
-        if (mode == LocationMode.CustomInput && custom.Count == 0) throw new InvalidOperationException("En az bir özel lokasyon girin.");
+        if (mode == LocationMode.CustomLocations && custom.Count == 0) throw new InvalidOperationException("En az bir özel lokasyon girin.");
         ValidateLicenseRequestLimits(mode, keywords, selectedProvinces, districts, custom);
 
         return new ScrapeStartRequest
@@ -490,12 +490,12 @@ public partial class MainWindow : Window
         var keywords = SplitInput(KeywordsBox.Text);
         var locationCount = selectedMode.Value switch
         {
-            LocationMode.All => CountAllProvinceAndDistrictLocations(),
+            LocationMode.AllProvinces => CountAllProvinceAndDistrictLocations(),
             LocationMode.SelectedProvinces => CountProvinceAndDistrictLocationsForSelectedProvinces(),
             LocationMode.SelectedDistricts => CountProvinceAndDistrictLocationsForSelectedDistricts(DistrictList.SelectedItems.Cast<DistrictOption>()
                 .Select(d => new DistrictSelection(d.Province, d.Name))
                 .ToList()),
-            LocationMode.CustomInput => SplitInput(CustomLocationsBox.Text).Count,
+            LocationMode.CustomLocations => SplitInput(CustomLocationsBox.Text).Count,
             _ => 0
         };
         var maxResultsPerQuery = GetSelectedMaxResultsPerQuery();
@@ -567,10 +567,10 @@ public partial class MainWindow : Window
 
         var locationCount = mode switch
         {
-            LocationMode.All => CountAllProvinceAndDistrictLocations(),
+            LocationMode.AllProvinces => CountAllProvinceAndDistrictLocations(),
             LocationMode.SelectedProvinces => CountProvinceAndDistrictLocationsForSelectedProvinces(),
             LocationMode.SelectedDistricts => CountProvinceAndDistrictLocationsForSelectedDistricts(districts),
-            LocationMode.CustomInput => customLocations.Count,
+            LocationMode.CustomLocations => customLocations.Count,
             _ => 0
         };
 
@@ -683,7 +683,7 @@ public partial class MainWindow : Window
         DistrictList.IsEnabled = mode.Value == LocationMode.SelectedDistricts;
         SelectAllDistrictsButton.IsEnabled = mode.Value == LocationMode.SelectedDistricts && DistrictList.Items.Count > 0;
         ClearDistrictsButton.IsEnabled = mode.Value == LocationMode.SelectedDistricts && DistrictList.Items.Count > 0;
-        CustomLocationsBox.IsEnabled = mode.Value == LocationMode.CustomInput;
+        CustomLocationsBox.IsEnabled = mode.Value == LocationMode.CustomLocations;
         UpdateSelectionSummary();
     }
 
@@ -697,7 +697,7 @@ public partial class MainWindow : Window
         var previous = DistrictList.SelectedItems.Cast<DistrictOption>().Select(d => $"{d.Province}|{d.Name}").ToHashSet(StringComparer.OrdinalIgnoreCase);
         var mode = LocationModeBox.SelectedItem is Option<LocationMode> selectedMode
             ? selectedMode.Value
-            : LocationMode.All;
+            : LocationMode.AllProvinces;
         var selected = ProvinceList.SelectedItems.Cast<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         var items = _locations.Provinces
             .Where(p => selected.Contains(p.Name))
@@ -746,14 +746,14 @@ public partial class MainWindow : Window
         var districtCount = DistrictList.SelectedItems.Count;
         SelectionSummaryText.Text = selectedMode.Value switch
         {
-            LocationMode.All => $"Tüm Türkiye hazır: {_locations.Provinces.Count:N0} il ve {_locations.Provinces.Sum(p => p.Districts.Count):N0} ilçe ayrı ayrı taranacak.",
+            LocationMode.AllProvinces => $"Tüm Türkiye hazır: {_locations.Provinces.Count:N0} il ve {_locations.Provinces.Sum(p => p.Districts.Count):N0} ilçe ayrı ayrı taranacak.",
             LocationMode.SelectedProvinces => provinceCount == 0
                 ? "İl seçin. Tekirdağ ve İstanbul gibi birden fazla ili checkbox ile seçebilirsiniz."
                 : $"{provinceCount:N0} il seçili. İl adları ve {CountDistrictsForSelectedProvinces():N0} ilçe ayrı ayrı taranacak.",
             LocationMode.SelectedDistricts => districtCount == 0
                 ? "Önce il seçin, sonra taranacak ilçeleri işaretleyin."
                 : $"{districtCount:N0} ilçe seçili. Bağlı olduğu {CountSelectedDistrictProvinces():N0} il de ayrıca taranacak.",
-            LocationMode.CustomInput => $"{SplitInput(CustomLocationsBox.Text).Count:N0} özel lokasyon girildi.",
+            LocationMode.CustomLocations => $"{SplitInput(CustomLocationsBox.Text).Count:N0} özel lokasyon girildi.",
             _ => ""
         };
         var preview = BuildScrapePlanPreview();
@@ -941,6 +941,17 @@ public partial class MainWindow : Window
             SetFooter(ex.Message);
         }
     }
+
+    /// <summary>
+    /// The same fields that UpdateSeoFilterSummary lists; paging and sorting do not count.
+    /// </summary>
+    private static bool HasActiveCompanyFilters(CompanyQueryView query)
+        => !string.IsNullOrWhiteSpace(query.Search)
+           || !string.IsNullOrWhiteSpace(query.Keyword)
+           || !string.IsNullOrWhiteSpace(query.Province)
+           || !string.IsNullOrWhiteSpace(query.District)
+           || query.Contact != ContactFilter.All
+           || query.MinRating.HasValue;
 
     private async void PrevPage_Click(object sender, RoutedEventArgs e)
     {

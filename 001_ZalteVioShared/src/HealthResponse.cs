@@ -1,0 +1,3 @@
+namespace ZalteVio.Shared;
+
+public sealed record HealthResponse(string Status, DateTimeOffset ServerTimeUtc);

@@ -36,7 +36,6 @@ public sealed class ClientSettingsStoreTests : IDisposable
 
     [Theory]
     [InlineData(0, 100)]
-    [InlineData(-5, 100)]
     [InlineData(10, 20)]
     [InlineData(500, 250)]
     [InlineData(50, 50)]

@@ -112,11 +112,12 @@ namespace ZalteVio.Stubs.TalvofenApi
             app.MapGet("/api/seo/minevo/catalog", () => new MinevoSeoCatalogResponse { Bundled = false });
 
             // Settings Stub:UpdatePackage (a zip file) and Stub:UpdateVersion name the offered update.
+            string? UpdatePackage() => config["Stub:UpdatePackage"] is { } path && File.Exists(path) ? Path.GetFullPath(path) : null;
             app.MapGet("/api/updates/desktop", (string? currentVersion, HttpRequest request) =>
             {
-                var package = config["Stub:UpdatePackage"];
+                var package = UpdatePackage();
                 var version = config["Stub:UpdateVersion"] ?? "";
-                if (string.IsNullOrWhiteSpace(package) || !File.Exists(package)
+                if (package == null
                     || !Version.TryParse(version, out var offered)
                     || !Version.TryParse(currentVersion, out var current)
                     || offered <= current)
@@ -134,13 +135,9 @@ namespace ZalteVio.Stubs.TalvofenApi
                     Sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant()
                 };
             });
-            app.MapGet("/api/updates/desktop/package", () =>
-            {
-                var package = config["Stub:UpdatePackage"];
-                return string.IsNullOrWhiteSpace(package) || !File.Exists(package)
-                    ? Results.NotFound()
-                    : Results.File(Path.GetFullPath(package), "application/zip", "ZalteVio.Desktop.zip");
-            });
+            app.MapGet("/api/updates/desktop/package", () => UpdatePackage() is { } package
+                ? Results.File(package, "application/zip", "ZalteVio.Desktop.zip")
+                : Results.NotFound());
 
             return app;
         }

@@ -354,7 +354,14 @@ public partial class MainWindow : Window
 
     private async void RefreshStatus_Click(object sender, RoutedEventArgs e)
     {
-        await RefreshStatusAsync();
+        try
+        {
+            await RefreshStatusAsync();
+        }
+        catch (Exception ex)
+        {
+            SetFooter(ex.Message);
+        }
     }
 
     /// <summary>

@@ -250,7 +250,7 @@ public sealed class TalvofenApiClient
                 return NormalizeUserMessage(message.GetString() ?? body);
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
         }
 

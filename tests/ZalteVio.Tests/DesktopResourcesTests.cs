@@ -13,7 +13,7 @@ public class DesktopResourcesTests
         // tests/ZalteVio.Tests/bin/<Configuration>/net10.0/
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var desktop = Path.Combine(root, "002_ZalteVioDesktop");
+        var desktop = Path.Combine(root, "ZalteVio.Desktop");
         var startupUri = (string)XDocument.Load(Path.Combine(desktop, "src", "App.xaml")).Root!.Attribute("StartupUri")!;
         var page = Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant();
 

@@ -3,10 +3,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
- using System.IO;
- using System.Diagnostics;
- using System.Reflection;
- using System.Security.Cryptography;
+using System.IO;
+using System.Diagnostics;
+using System.Reflection;
+using System.Security.Cryptography;
 using ZalteVio.Desktop.Services;
 using ZalteVio.Shared;
 

@@ -203,7 +203,7 @@ public sealed class TalvofenApiClient
     /// </summary>
     private HttpRequestMessage Create(HttpMethod method, string path)
     {
-        var client = new HttpRequestMessage(method, _settings.ApiBaseUrl + path)
+        return new HttpRequestMessage(method, _settings.ApiBaseUrl + path)
         {
             Headers =
             {
@@ -211,7 +211,6 @@ public sealed class TalvofenApiClient
                 { HwidHeader, _hwid }
             }
         };
-        return client;
     }
 
     /// <summary>
